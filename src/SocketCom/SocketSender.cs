@@ -541,5 +541,55 @@ namespace SocketCom
             HResult = socket_HResult;
         }
     }
+
+    /// <summary>
+    /// The type of a queried status value, sent at 0x13 of a query packet.
+    /// </summary>
+    public enum StatusType : byte
+    {
+        ST_int,
+        ST_bool,
+        ST_string,
+        ST_double
+    }
+
+    /// <summary>
+    /// Byte 3 of a packet. The server answers with the type it got; a NACK is 99.
+    /// </summary>
+    public enum PacketTypes : byte
+    {
+        QueryPacket = 62,
+        CommandPacket = 64
+    }
+
+    public enum EnumRotatorStatusID_int : ushort
+    {
+        SocketServerInterfaceVersion,
+        MoveMode,
+        StepsPerRev
+    }
+
+    public enum EnumRotatorStatusID_bool : ushort
+    {
+        Polarity,
+        MotorEnabled
+    }
+
+    public enum EnumRotatorStatusID_double : ushort
+    {
+        PositionAngle
+    }
+
+    // The other devices' status IDs; this driver queries none of them.
+    public enum EnumTelescopeStatusID_int : ushort { }
+    public enum EnumTelescopeStatusID_bool : ushort { }
+    public enum EnumTelescopeStatusID_string : ushort { }
+    public enum EnumTelescopeStatusID_double : ushort { }
+    public enum EnumDomeStatusID_int : ushort { }
+    public enum EnumDomeStatusID_bool : ushort { }
+    public enum EnumDomeStatusID_double : ushort { }
+    public enum EnumFocuserStatusID_int : ushort { }
+    public enum EnumFocuserStatusID_bool : ushort { }
+    public enum EnumFocuserStatusID_double : ushort { }
     #endregion
 }

@@ -1,11 +1,6 @@
-using ASCOM.Astrometry;
 using ASCOM;
-using ASCOM.Astrometry.AstroUtils;
 using ASCOM.DeviceInterface;
-using ASCOM.Internal;
-using ASCOM.ReferencedAssemblies;
 using ASCOM.Utilities;
-using ASCOM.Utilities.Exceptions;
 using System;
 using System.Collections;
 using System.Runtime.InteropServices;
