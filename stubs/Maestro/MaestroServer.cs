@@ -14,7 +14,7 @@ namespace MaestroStandIn
 {
     public class MaestroServer
     {
-        public const int StepsPerRev = 3600;
+        private const int StepsPerRev = 3600;
         private const double stepsPerSecond = 100;      // 10 degrees a second
 
         public bool MotorEnabled = true;
