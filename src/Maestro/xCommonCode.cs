@@ -76,7 +76,7 @@ namespace Maestro.ASCOM_CommonMembers
             string reply;
             if( socketClient.SubmitATCL_Command( command, null, out reply ) == 168 )
             {
-                throw new DriverException( "Command is longer than 49 characters, not sent: " + command );
+                throw new DriverException( "Command is longer than 49 bytes, not sent: " + command );
             }
             return reply;
         }

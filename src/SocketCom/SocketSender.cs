@@ -17,8 +17,8 @@ namespace SocketCom
 		private IPEndPoint networkEndPoint;
 		private Maestro.EnumDevices hardwareDevice;
 		/// <summary>
-		/// Shared by query and command packets, one number per packet. The ushort wraps from 65535
-		/// to 0 in the default unchecked context.
+		/// Shared by query and command packets, one number per packet, taken under _lockObject. The
+		/// ushort wraps from 65535 to 0 in the default unchecked context.
 		/// </summary>
 		private ushort _ATCP_SequenceNum;
 		public Maestro.EnumDevices HardwareDevice
@@ -51,10 +51,13 @@ namespace SocketCom
         public void DisconnectAndCloseSenderSocket()
         {
             // ClientSender is null until the first connect, so calling this before then does
-            // nothing.
+            // nothing. A socket whose connect failed is closed without a shutdown.
             if (ClientSender != null)
             {
-                ClientSender.Shutdown(SocketShutdown.Both);
+                if (ClientSender.Connected)
+                {
+                    ClientSender.Shutdown(SocketShutdown.Both);
+                }
                 ClientSender.Close();
             }
         }
@@ -169,15 +172,19 @@ namespace SocketCom
             }
 
             // Layout: command text starts at offset 19, the payload length is at 0x45 (69), and
-            // the payload starts at 71. Offsets 19..68 hold 49 characters plus NUL.
+            // the payload starts at 71. Offsets 19..68 hold 49 UTF-8 bytes plus NUL.
             ushort msg_len = (ushort)(71 + arg_payload_len);    // fixed command packet part + argument payload = variable command length..
 
-            ushort seq_num = _ATCP_SequenceNum++;
+            ushort seq_num;
+            lock (_lockObject)
+            {
+                seq_num = _ATCP_SequenceNum++;
+            }
             ushort resp_seq_num;
             Byte[] output_packet = SocketUtil.BuildPacketAndInitHeader(msg_len, PacketTypes.CommandPacket, serverPasscode, seq_num, hardwareDevice);
 
             // build the rest of the output_packet (data)
-            if(command.Length > 49)                     // need a space for a NUL termination character
+            if(Encoding.UTF8.GetByteCount(command) > 49)    // need a space for a NUL termination character
             {
                 // Returns status 168 without sending anything, so reply stays empty. The sequence
                 // number has already been used.
@@ -187,7 +194,7 @@ namespace SocketCom
             byte[] cmd_bytes = Encoding.UTF8.GetBytes(command);
             cmd_bytes.CopyTo(output_packet, 19);
 
-            output_packet[19 + command.Length] = 0x00;             // NUL terminate the command string
+            output_packet[19 + cmd_bytes.Length] = 0x00;           // NUL terminate the command string
 
             byte[] payloadLengthBytes = BitConverter.GetBytes(arg_payload_len);
             payloadLengthBytes.CopyTo(output_packet, 0x45);                   // more data fields
@@ -276,7 +283,10 @@ namespace SocketCom
             int payload_len;
             Byte[] payload;
 
-            seq_num = _ATCP_SequenceNum++;
+            lock (_lockObject)
+            {
+                seq_num = _ATCP_SequenceNum++;
+            }
 
             // A query packet is 22 bytes: the status type goes at 0x13 and the two-byte status ID
             // at 0x14.

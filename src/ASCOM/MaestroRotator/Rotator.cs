@@ -135,8 +135,9 @@ namespace ASCOM.MaestroRotator
             }
 
             // Only "BGdl" and "BSdl" are answered locally, without going to Maestro. Every other
-            // command, including other 'B' commands, falls through to CommonCommandString.
-            if( command[0] == 'B' )
+            // command, including other 'B' commands and any shorter than four characters, falls
+            // through to CommonCommandString.
+            if( command.Length >= 4 && command[0] == 'B' )
             {
                 switch( command.Substring( 0, 4 ))
                 {
