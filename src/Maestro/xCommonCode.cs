@@ -52,7 +52,7 @@ namespace Maestro.ASCOM_CommonMembers
             {
                 try
                 {
-                    socketClient.CreateSocketEndPoint( MaestroPort, SocketUtil.GetLocalIP_Adddress() );
+                    socketClient.CreateSocketEndPoint( MaestroPort, SocketUtil.GetLocalIP_Address() );
                     socketClient.CreateAndConnectToSenderSocket( device );
                 }
                 catch( SocketException ex )

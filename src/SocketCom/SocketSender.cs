@@ -392,7 +392,7 @@ namespace SocketCom
         /// Use GetHostEntry to locate the IP address of the local host.
         /// </summary>
         /// <returns> ip_Address </returns>
-        public static IPAddress GetLocalIP_Adddress()
+        public static IPAddress GetLocalIP_Address()
         {
             // Returns whichever address resolves first, which may be IPv4 or IPv6.
             return Dns.GetHostEntry("localhost").AddressList[0];
@@ -424,7 +424,7 @@ namespace SocketCom
 
         static public Byte[] GetPacketAndParseHeader(Socket receive_socket,
                                               out UInt16 packet_len, out UInt16 seq_num,
-                                              Maestro.EnumDevices excepted_device)
+                                              Maestro.EnumDevices expected_device)
         {
             // receive packet
             Byte[] input_packet = new Byte[512];
@@ -487,7 +487,7 @@ namespace SocketCom
             seq_num = BitConverter.ToUInt16(input_packet, 10);
 
             // The device byte must match the device this client connected for.
-            if (input_packet[12] != (byte)excepted_device)
+            if (input_packet[12] != (byte)expected_device)
             {
                 throw new SocketComException(-1879004663);
             }

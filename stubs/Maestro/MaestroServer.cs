@@ -52,7 +52,7 @@ namespace MaestroStandIn
 
         public void Start()
         {
-            listener = new TcpListener( SocketUtil.GetLocalIP_Adddress(), CommonMembers.MaestroPort );
+            listener = new TcpListener( SocketUtil.GetLocalIP_Address(), CommonMembers.MaestroPort );
             listener.Start();
             new Thread( Serve ) { IsBackground = true }.Start();
         }

@@ -35,7 +35,7 @@ namespace MaestroRotator.Tests
         [Fact]
         public void ReceivedPacketIsParsedAndABadChecksumRefused()
         {
-            TcpListener listener = new TcpListener( SocketUtil.GetLocalIP_Adddress(), 0 );
+            TcpListener listener = new TcpListener( SocketUtil.GetLocalIP_Address(), 0 );
             listener.Start();
             using( Socket sender = new Socket( listener.LocalEndpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp ) )
             {
