@@ -373,11 +373,8 @@ namespace SocketCom
                     str_len++;
                 }
 
-                byte[] err_msg_bytes = new byte[str_len];
-                Array.Copy(input_packet, 15, err_msg_bytes, 0, str_len);
-
                 // save NACK_Message for throw..
-                NACK_Message = Encoding.UTF8.GetString(err_msg_bytes, 0, str_len);
+                NACK_Message = Encoding.UTF8.GetString(input_packet, 15, str_len);
 
                 throw new SocketComException(-1879004641);
 

@@ -507,7 +507,7 @@ namespace ASCOM.MaestroRotator
 
                 // Degrees are rounded to the nearest step. With stepsPerRev 3600, 90 degrees gives
                 // 900 steps.
-                int stepsAngle = (int)Math.Round( ((position / 360.0f) * (float)stepsPerRev) );
+                int stepsAngle = (int)Math.Round( ((position / 360.0f) * stepsPerRev) );
 
                 // A full turn, such as 360 degrees or a value that rounds up to stepsPerRev, is
                 // the same place as step 0.
@@ -582,7 +582,7 @@ namespace ASCOM.MaestroRotator
                 int stepsPerRev = socketClient.QueryStatus_int( SocketCom.EnumRotatorStatusID_int.StepsPerRev );
 
                 // Same degrees-to-steps rounding and full-turn wrap as MoveAbsolute.
-                int stepsAngle = (int)Math.Round( ((position / 360.0f) * (float)stepsPerRev) );
+                int stepsAngle = (int)Math.Round( ((position / 360.0f) * stepsPerRev) );
 
                 if( stepsAngle >= stepsPerRev )
                 {
