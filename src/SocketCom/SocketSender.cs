@@ -226,7 +226,7 @@ namespace SocketCom
                 throw new SocketComException(-1879004652);
             }
 
-            if (input_packet[3] != 64)
+            if (input_packet[3] != (byte)PacketTypes.CommandPacket)
             {
                 throw new SocketComException(-1879004643);
             }
@@ -309,7 +309,7 @@ namespace SocketCom
             {
                 throw new SocketComException(-1879004652);
             }
-            if (input_packet[3] != 62)
+            if (input_packet[3] != (byte)PacketTypes.QueryPacket)
             {
                 throw new SocketComException(-1879004648);
             }

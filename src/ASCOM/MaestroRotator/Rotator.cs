@@ -640,7 +640,7 @@ namespace ASCOM.MaestroRotator
         /// <summary>
         /// DateTime ticks are 100 ns, so there are 10000 per millisecond.
         /// </summary>
-        const long clockTicksPerMillisecond = 10000;
+        const long clockTicksPerMillisecond = TimeSpan.TicksPerMillisecond;
 
         #region Private properties and methods only
 
